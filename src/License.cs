@@ -64,8 +64,9 @@ namespace ScrollShot {
   public static int? Remaining;
   public static async Task<int> Claim(){
    var answer=await LicenseState.Post("/api/free",new{installation=LicenseState.Installation});object left;
+   if(answer.TryGetValue("remaining",out left))Remaining=Convert.ToInt32(left);
    if(answer.ContainsKey("error"))throw new FreeLimitException(Convert.ToString(answer["error"]));
-   if(!answer.TryGetValue("remaining",out left))throw new InvalidDataException("残回数を取得できませんでした。");
-   Remaining=Convert.ToInt32(left);return Remaining.Value;}
+   if(left==null)throw new InvalidDataException("残回数を取得できませんでした。");
+   return Convert.ToInt32(left);}
  }
 }

@@ -12,7 +12,7 @@ parser.add_argument("--sticky", type=int, default=1)
 parser.add_argument("--fixed", type=int, default=1)
 parser.add_argument("--moving", type=int, default=0)
 parser.add_argument("--video", type=int, default=0)
-parser.add_argument("--bridge", default="http://127.0.0.1:32189")
+parser.add_argument("--bridge", default="http://localhost:32189")
 options = parser.parse_args()
 
 client = uuid.uuid4().hex

@@ -65,7 +65,7 @@ namespace ScrollShot.Tests {
     }
     public static void Stop(Process process) {
       if (process == null) return;
-      try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) {}
+      try { if (!process.HasExited) { process.Kill(); process.WaitForExit(5000); } } catch (InvalidOperationException) {}
       process.Dispose();
     }
   }
