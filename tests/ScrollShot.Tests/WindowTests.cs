@@ -26,7 +26,7 @@ namespace ScrollShot.Tests {
         TestHost.Ui(() => new CaptureForm(true), async form => {
           await TestHost.Until(() => Open<TutorialForm>() != null, "tutorial at first start");
           Open<TutorialForm>().Close();
-          await TestHost.Until(() => Open<TutorialForm>() == null, "tutorial closed");
+          await TestHost.Until(() => Open<TutorialForm>() == null && Settings.Load().TutorialSeen, "tutorial closed and remembered");
           Find<ComboBox>(form).SelectedIndex = 1;
         });
         TestHost.Ui(() => new CaptureForm(true), async form => {
