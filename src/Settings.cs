@@ -18,7 +18,7 @@ namespace ScrollShot {
   static Settings Load(string path){try{var loaded=new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(path))??new Settings();
    if(loaded.Shortcut<0||loaded.Shortcut>4)loaded.Shortcut=0;if(loaded.UpdateUrl==null)loaded.UpdateUrl="";return loaded;}catch{return new Settings();}}
   public void Save(){Save(DefaultPath);}
-  void Save(string path){Directory.CreateDirectory(Path.GetDirectoryName(path));File.WriteAllText(path,new JavaScriptSerializer().Serialize(this),Encoding.UTF8);}
+  void Save(string path){Directory.CreateDirectory(Path.GetDirectoryName(path));File.WriteAllText(path,new JavaScriptSerializer().Serialize(this));}
   /// <summary>
   /// Maps the window's list to RegisterHotKey arguments: 0x4000 is MOD_NOREPEAT, 1 / 2 / 4 are Alt /
   /// Ctrl / Shift, 0x53 is S and 0x2C Print Screen. Index 0 and anything unknown mean no key.

@@ -2,9 +2,10 @@
 """Stand-in for the licence server at https://license.example (reached through the hosts entry and
 certificate made by stubs/certs/setup.sh). It always refuses: every key is refused and no free
 automatic capture is left. Usage: server.py [port], 443 by default."""
-import http.server, json, os, ssl, sys
+import http.server, json, os, sys
 
-CERTS = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "certs", "out")
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "certs"))
+from https_server import serve
 
 class Handler(http.server.BaseHTTPRequestHandler):
     def answer(self, status, body, kind="application/json; charset=utf-8"):
@@ -31,9 +32,4 @@ class Handler(http.server.BaseHTTPRequestHandler):
             self.answer(404, json.dumps({"error": "Not found"}))
 
 port = int(sys.argv[1]) if len(sys.argv) > 1 else 443
-server = http.server.ThreadingHTTPServer(("127.0.0.1", port), Handler)
-context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-context.load_cert_chain(os.path.join(CERTS, "server.crt"), os.path.join(CERTS, "server.key"))
-server.socket = context.wrap_socket(server.socket, server_side=True)
-print(f"license server stand-in on https://license.example:{port}", flush=True)
-server.serve_forever()
+serve(Handler, "license.example", port, f"license server stand-in on https://license.example:{port}")

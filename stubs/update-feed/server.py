@@ -2,9 +2,10 @@
 """Stand-in for the update feed server: serves the feed file it is given at
 https://localhost:PORT/feed.json with the certificate made by stubs/certs/setup.sh.
 Usage: server.py FEED_FILE [PORT], 8443 by default. The file is read anew on every request."""
-import http.server, os, ssl, sys
+import http.server, os, sys
 
-CERTS = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "certs", "out")
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "certs"))
+from https_server import serve
 feed = sys.argv[1]
 
 class Handler(http.server.BaseHTTPRequestHandler):
@@ -21,9 +22,4 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.wfile.write(data)
 
 port = int(sys.argv[2]) if len(sys.argv) > 2 else 8443
-server = http.server.ThreadingHTTPServer(("localhost", port), Handler)
-context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-context.load_cert_chain(os.path.join(CERTS, "server.crt"), os.path.join(CERTS, "server.key"))
-server.socket = context.wrap_socket(server.socket, server_side=True)
-print(f"update feed stand-in on https://localhost:{port}/feed.json serving {feed}", flush=True)
-server.serve_forever()
+serve(Handler, "localhost", port, f"update feed stand-in on https://localhost:{port}/feed.json serving {feed}")

@@ -39,6 +39,15 @@ namespace ScrollShot.Tests {
       });
     }
 
+    // Frames from the screen, as CaptureForm.Grab takes them.
+    static Func<Bitmap> Grab(Rectangle screen) {
+      return () => {
+        var bitmap = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppArgb);
+        using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
+        return bitmap;
+      };
+    }
+
     static Bitmap Rows(int width, int height) {
       var doc = new Bitmap(width, height, PixelFormat.Format32bppArgb);
       using (var g = Graphics.FromImage(doc))
@@ -62,11 +71,7 @@ namespace ScrollShot.Tests {
       }, async form => {
         var screen = panel.RectangleToScreen(panel.ClientRectangle);
         var area = new Rectangle(0, 0, 160, screen.Height);
-        Func<Bitmap> grab = () => {
-          var bitmap = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppArgb);
-          using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
-          return bitmap;
-        };
+        var grab = Grab(screen);
         await Task.Delay(300);
         var scroller = await PositionScroller.Create(new Point(screen.X + 20, screen.Y + 200), screen);
         var first = grab();
@@ -97,11 +102,7 @@ namespace ScrollShot.Tests {
         return form;
       }, async form => {
         var screen = form.RectangleToScreen(form.ClientRectangle);
-        Func<Bitmap> grab = () => {
-          var bitmap = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppArgb);
-          using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
-          return bitmap;
-        };
+        var grab = Grab(screen);
         await Task.Delay(300);
         var scroller = await PositionScroller.Create(new Point(screen.X + 20, screen.Y + 150), screen);
         Assert.Null(await scroller.ReadPosition());
