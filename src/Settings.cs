@@ -66,7 +66,8 @@ namespace ScrollShot {
   /// Reads back the target and the launch key, or throws when the header is not a shell link.
   /// </summary>
   internal static string ReadTarget(string lnkPath,out ushort launchKey){var data=File.ReadAllBytes(lnkPath);
-   for(int i=0;i<16;i++)if(data[4+i]!=LinkClsid[i]||BitConverter.ToInt32(data,0)!=0x4C)throw new InvalidDataException("not a shell link");
+   if(BitConverter.ToInt32(data,0)!=0x4C)throw new InvalidDataException("not a shell link");
+   for(int i=0;i<16;i++)if(data[4+i]!=LinkClsid[i])throw new InvalidDataException("not a shell link");
    launchKey=BitConverter.ToUInt16(data,0x40);int info=0x4C,start=info+BitConverter.ToInt32(data,info+0x1C),end=start;
    while(data[end]!=0||data[end+1]!=0)end+=2;return Encoding.Unicode.GetString(data,start,end-start);}
   public static void SelfTest(){var path=Path.Combine(Path.GetTempPath(),"ScrollShot-"+Guid.NewGuid().ToString("N")+".lnk");
