@@ -45,10 +45,16 @@ namespace ScrollShot.Tests {
   public class LicenseTests : IClassFixture<LicenseServer> {
     [Fact]
     public void EveryKeyIsRefusedWithTheServersReason() {
-      LicenseState.Load();
-      var refused = Assert.Throws<InvalidOperationException>(() => LicenseState.Activate("AAAA-BBBB-CCCC").GetAwaiter().GetResult());
-      Assert.Contains("ライセンスキー", refused.Message);
-      Assert.False(LicenseState.ProAccess);
+      // A licence stored for the user is set aside, so the refusal starts from none.
+      var file = Path.Combine(Settings.Folder, "license.json");
+      var kept = File.Exists(file) ? File.ReadAllText(file) : null;
+      try {
+        File.Delete(file);
+        LicenseState.Load();
+        var refused = Assert.Throws<InvalidOperationException>(() => LicenseState.Activate("AAAA-BBBB-CCCC").GetAwaiter().GetResult());
+        Assert.Contains("ライセンスキー", refused.Message);
+        Assert.False(LicenseState.ProAccess);
+      } finally { if (kept != null) File.WriteAllText(file, kept); LicenseState.Load(); }
     }
 
     [Fact]
