@@ -45,9 +45,11 @@ namespace System.Windows.Automation {
     public AutomationElementInformation Current { get { return new AutomationElementInformation(control); } }
     public bool TryGetCurrentPattern(AutomationPattern pattern, out object patternObject) {
       var scrollable = control as ScrollableControl;
-      patternObject = pattern == ScrollPattern.Pattern && scrollable != null && OnUi(control, () => scrollable.AutoScroll) ? new ScrollPattern(scrollable) : null;
+      patternObject = pattern == ScrollPattern.Pattern && scrollable != null && OnUi(control, () => scrollable.AutoScroll) ? new ScrollPattern(scrollable)
+        : pattern == ValuePattern.Pattern && IsDocument(control) ? (object)new ValuePattern(control) : null;
       return patternObject != null;
     }
+    internal static bool IsDocument(Control control) { return OnUi(control, () => control.AccessibleRole == AccessibleRole.Document); }
     internal Control Control { get { return control; } }
 
     public static bool operator ==(AutomationElement left, AutomationElement right) {
@@ -70,11 +72,13 @@ namespace System.Windows.Automation {
           return new Rect(r.X, r.Y, r.Width, r.Height);
         }
       }
-      /// <summary>A form is a Window and a scrolling control a Pane; other controls have no type here.</summary>
+      /// <summary>A form is a Window, a control with the Document role a Document and a scrolling
+      /// control a Pane; other controls have no type here.</summary>
       public ControlType ControlType {
         get {
           var c = control;
-          return c is Form ? ControlType.Window : c is ScrollableControl && OnUi(c, () => ((ScrollableControl)c).AutoScroll) ? ControlType.Pane : null;
+          return c is Form ? ControlType.Window : IsDocument(c) ? ControlType.Document
+            : c is ScrollableControl && OnUi(c, () => ((ScrollableControl)c).AutoScroll) ? ControlType.Pane : null;
         }
       }
     }
@@ -130,13 +134,16 @@ namespace System.Windows.Automation {
     }
   }
 
-  /// <summary>No control here is a document with a value, so this pattern is never handed out.</summary>
+  /// <summary>A document's value is its accessible value, where a browser reports the page's address.</summary>
   public class ValuePattern {
     public static readonly AutomationPattern Pattern = new AutomationPattern("ValuePatternIdentifiers.Pattern");
-    ValuePattern() {}
-    public ValuePatternInformation Current { get { return new ValuePatternInformation(); } }
+    readonly Control control;
+    internal ValuePattern(Control control) { this.control = control; }
+    public ValuePatternInformation Current { get { return new ValuePatternInformation(control); } }
     public struct ValuePatternInformation {
-      public string Value { get { return ""; } }
+      readonly Control control;
+      internal ValuePatternInformation(Control control) { this.control = control; }
+      public string Value { get { var c = control; return AutomationElement.OnUi(c, () => c.AccessibilityObject.Value); } }
     }
   }
 }

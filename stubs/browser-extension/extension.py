@@ -64,7 +64,7 @@ while True:
                 answer["result"] = carry_out(command["action"], command["args"])
             except Exception as error:
                 answer["error"] = str(error)
-            print(command["action"], "->", answer.get("result", answer.get("error")), flush=True)
+            print(command["action"], json.dumps(command["args"], sort_keys=True), "->", answer.get("result", answer.get("error")), flush=True)
             call("/result", answer)
     except (urllib.error.URLError, ConnectionError, OSError):
         # ScrollShot is not running, or restarted with a new token: say hello again.

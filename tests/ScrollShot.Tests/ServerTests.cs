@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ScrollShot.Tests {
@@ -97,30 +98,51 @@ namespace ScrollShot.Tests {
       Assert.Equal(HttpStatusCode.OK, Hello("v1", null));
     }
 
-    // Prepare, position scrolling to the page's end by reported positions, and restore, with the
-    // extension's stand-in simulating a 3000-pixel page in an 800-pixel viewport.
+    // TryPrepare as a capture reaches it: the document under the point, found through UI Automation,
+    // is matched by its address to the extension's stand-in, simulating a 3000-pixel page in an
+    // 800-pixel viewport; then position scrolling to the page's end by reported positions, and restore.
     [Fact]
     public void CaptureThroughTheExtensionReachesThePageEndAndRestores() {
       var bridge = Bridge();
-      var extension = TestHost.Start("python3", "\"" + Path.Combine(TestHost.Stubs, "browser-extension", "extension.py") + "\" --page-height 3000 --viewport-height 800 --sticky 2 --fixed 1 --moving 1 --video 1", true);
+      const string url = "https://example.com/long-page";
+      var extension = TestHost.Start("python3", "\"" + Path.Combine(TestHost.Stubs, "browser-extension", "extension.py") + "\" --url " + url + " --page-height 3000 --viewport-height 800 --sticky 2 --fixed 1 --moving 1 --video 1", true);
       try {
         string line;
         while ((line = extension.StandardOutput.ReadLine()) != null && !line.StartsWith("hello: connected as ")) {}
         Assert.NotNull(line);
-        var client = line.Substring("hello: connected as ".Length).Trim();
-        // 1200 screen pixels show the 800-pixel viewport, so one page pixel is 1.5 screen pixels.
-        var session = bridge.Prepare(client, 0.5, 0.5, 0.5, 1200).GetAwaiter().GetResult();
-        Assert.Equal("自動補正：追従 2 / 固定 1 / 横の動き 1 / 動画 1", session.Summary);
-        var scroller = PositionScroller.FromBrowser(session, 600);
-        int total = 0;
-        using (var first = new Bitmap(8, 600)) {
-          var result = new AutoScroller().Run(first, new Rectangle(0, 0, 8, 600), scroller.Send, () => new Bitmap(8, 600),
-            (frame, shift, uncertain) => total += shift, () => false, ms => Task.FromResult(0), scroller.ReadPosition).GetAwaiter().GetResult();
-          Assert.True(result.EverMoved && !result.Limit);
-        }
-        Assert.Equal(2200 * 3 / 2, total);
-        session.Dispose();
-        Assert.True(session.Restored);
+        // A 320 x 400 document: 400 screen pixels show the 800-pixel viewport, so one page pixel is half a screen pixel.
+        TestHost.Ui(() => {
+          var form = new Form { FormBorderStyle = FormBorderStyle.None, ClientSize = new Size(320, 400), StartPosition = FormStartPosition.Manual, Location = new Point(60, 30) };
+          form.Controls.Add(new Panel { Dock = DockStyle.Fill, AccessibleRole = AccessibleRole.Document });
+          return form;
+        }, async form => {
+          var page = form.Controls[0];
+          var bounds = page.RectangleToScreen(page.ClientRectangle);
+          var point = new Point(bounds.Left + 80, bounds.Top + 300);
+          var area = new Rectangle(bounds.Left, bounds.Top + 100, 240, 200);
+          // A page at another address has no client.
+          page.AccessibilityObject.Value = "https://example.com/other-page";
+          Assert.Null(await Task.Run(() => bridge.TryPrepare(point, area)));
+          Assert.Equal("ブラウザー自動補正：未接続（「ブラウザー連携」で設定）", bridge.LastStatus);
+          page.AccessibilityObject.Value = url;
+          await Task.Run(() => {
+            var session = bridge.TryPrepare(point, area).GetAwaiter().GetResult();
+            Assert.Equal("自動補正：追従 2 / 固定 1 / 横の動き 1 / 動画 1", session.Summary);
+            // The point and the area reach the page as fractions of the document.
+            while ((line = extension.StandardOutput.ReadLine()) != null && !line.StartsWith("prepare ")) {}
+            Assert.Matches("\"height\": 0.5, \"id\": \"\\w+\", \"width\": 0.75, \"x\": 0.25, \"y\": 0.75", line);
+            var scroller = PositionScroller.FromBrowser(session, area.Height);
+            int total = 0;
+            using (var first = new Bitmap(8, 200)) {
+              var result = new AutoScroller().Run(first, new Rectangle(0, 0, 8, 200), scroller.Send, () => new Bitmap(8, 200),
+                (frame, shift, uncertain) => total += shift, () => false, ms => Task.FromResult(0), scroller.ReadPosition).GetAwaiter().GetResult();
+              Assert.True(result.EverMoved && !result.Limit);
+            }
+            Assert.Equal(2200 / 2, total);
+            session.Dispose();
+            Assert.True(session.Restored);
+          });
+        });
       } finally { TestHost.Stop(extension); }
     }
   }
