@@ -47,15 +47,14 @@ namespace ScrollShot.Tests {
     [Fact]
     public void EveryKeyIsRefusedWithTheServersReason() {
       // A licence stored for the user is set aside, so the refusal starts from none.
-      var file = Path.Combine(Settings.Folder, "license.json");
-      var kept = File.Exists(file) ? File.ReadAllText(file) : null;
       try {
-        File.Delete(file);
-        LicenseState.Load();
-        var refused = Assert.Throws<InvalidOperationException>(() => LicenseState.Activate("AAAA-BBBB-CCCC").GetAwaiter().GetResult());
-        Assert.Contains("ライセンスキー", refused.Message);
-        Assert.False(LicenseState.ProAccess);
-      } finally { if (kept != null) File.WriteAllText(file, kept); LicenseState.Load(); }
+        TestHost.SetAside(Path.Combine(Settings.Folder, "license.json"), () => {
+          LicenseState.Load();
+          var refused = Assert.Throws<InvalidOperationException>(() => LicenseState.Activate("AAAA-BBBB-CCCC").GetAwaiter().GetResult());
+          Assert.Contains("ライセンスキー", refused.Message);
+          Assert.False(LicenseState.ProAccess);
+        });
+      } finally { LicenseState.Load(); }
     }
 
     [Fact]

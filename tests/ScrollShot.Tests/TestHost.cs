@@ -41,6 +41,11 @@ namespace ScrollShot.Tests {
       for (int i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
       if (!condition()) throw new TimeoutException(what);
     }
+    // Runs body with the user's file set aside, and puts the file back afterwards.
+    public static void SetAside(string file, Action body) {
+      var kept = File.Exists(file) ? File.ReadAllText(file) : null;
+      try { File.Delete(file); body(); } finally { if (kept != null) File.WriteAllText(file, kept); else File.Delete(file); }
+    }
     public static string Output => AppDomain.CurrentDomain.BaseDirectory;
     public static string Stubs {
       get {

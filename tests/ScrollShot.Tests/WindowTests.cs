@@ -19,10 +19,7 @@ namespace ScrollShot.Tests {
     // and after a restart the key opens the selection, which Esc closes.
     [Fact]
     public void StartKeyAndTutorialFlagSurviveARestartAndTheKeyOpensTheSelection() {
-      var file = Path.Combine(Settings.Folder, "settings.json");
-      var kept = File.Exists(file) ? File.ReadAllText(file) : null;
-      try {
-        File.Delete(file);
+      TestHost.SetAside(Path.Combine(Settings.Folder, "settings.json"), () => {
         TestHost.Ui(() => new CaptureForm(true), async form => {
           await TestHost.Until(() => Open<TutorialForm>() != null, "tutorial at first start");
           Open<TutorialForm>().Close();
@@ -39,19 +36,18 @@ namespace ScrollShot.Tests {
           Key("Escape");
           await TestHost.Until(() => Open<Selection>() == null, "selection closed by Esc");
         });
-      } finally { if (kept != null) File.WriteAllText(file, kept); else File.Delete(file); }
+      });
     }
 
     [Fact]
     public void UnreadableSettingsStartWithTheDefaults() {
       var file = Path.Combine(Settings.Folder, "settings.json");
-      var kept = File.Exists(file) ? File.ReadAllText(file) : null;
-      try {
+      TestHost.SetAside(file, () => {
         Directory.CreateDirectory(Settings.Folder);
         File.WriteAllText(file, "Shortcut=2 TutorialSeen");
         var settings = Settings.Load();
         Assert.Equal(0, settings.Shortcut); Assert.False(settings.TutorialSeen); Assert.Equal("", settings.UpdateUrl);
-      } finally { if (kept != null) File.WriteAllText(file, kept); else File.Delete(file); }
+      });
     }
 
     [Fact]
