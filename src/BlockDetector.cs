@@ -56,8 +56,9 @@ namespace ScrollShot {
         pending.Enqueue(root);
         var walker = TreeWalker.ControlViewWalker; var visited = 0;
         // Breadth-first search over at most 300 elements. An offscreen element is skipped together
-        // with its whole subtree.
-        while (pending.Count > 0 && visited++ < 300) {
+        // with its whole subtree. An element that vanishes or denies access while it is read is
+        // skipped, and the walk goes on with the rest.
+        while (pending.Count > 0 && visited++ < 300) try {
           var item = pending.Dequeue(); var current = item.Current;
           if (current.IsOffscreen) continue;
           var r = current.BoundingRectangle;
@@ -82,6 +83,7 @@ namespace ScrollShot {
             pending.Enqueue(child); child = walker.GetNextSibling(child);
           }
         }
+        catch {}
       }
       catch {}
       return blocks;

@@ -77,7 +77,7 @@ async void StartCapture(object sender,EventArgs e){if(running||selecting||dialog
     // covered an automatic run. The form may have closed during the await.
     if(!isPro){bool? free=await AuthorizeFreeCapture();if(IsDisposed||Disposing)return;if(free==null){Unregister();return;}isPro=free.Value;}
     oldCursor=Cursor.Position;
-    running=true;busy=true;stopRequested=false;frames=0;SetControls(true);try{
+    running=true;busy=true;stopRequested=false;SetControls(true);try{
       // The form is hidden first so it does not appear in the grabs.
       Hide();await Task.Delay(150);
       if(stopRequested){busy=false;EndCapture("開始前に中断しました。新しい画像は撮影していません。");return;}
@@ -101,6 +101,7 @@ async void StartCapture(object sender,EventArgs e){if(running||selecting||dialog
       if(stopRequested){busy=false;EndCapture("開始前に中断しました。");return;}
       positionScroller=isPro?(browserSession==null?await PositionScroller.Create(ScrollPoint,movingRegion):PositionScroller.FromBrowser(browserSession,movingRegion.Height)):null;
       await WaitForScreen(150);
+      if(stopRequested){busy=false;EndCapture("開始前に中断しました。新しい画像は撮影していません。");return;}
       // Old results are released only after every early-cancel point, so a run stopped before this
       // line still shows and can save the previous image.
       if(previous!=null){previous.Dispose();previous=null;}preview.Image=null;if(combined!=null){combined.Dispose();combined=null;}
@@ -181,7 +182,9 @@ void EndCapture(string message){
     // stopRequested is left true so any wait still pending returns at once. The hotkeys F9/Esc are
     // released, and the cursor moved by Park goes back to where it was.
     running=false;stopRequested=true;Unregister();Cursor.Position=oldCursor;
-    if(combined!=null)UpdateDisplay();
+    // Only a run that replaced the image recomposes it; a run stopped early keeps the previous
+    // image, its frame count and its saved state.
+    if(combined!=null&&displayImage==null)UpdateDisplay();
     SetControls(false);
     status.Text=message+(displayImage==null?"":$"\n{frames}回撮影 / 1枚のPNG：{displayImage.Width} × {displayImage.Height} px")+
      (string.IsNullOrEmpty(browserSummary)?"":" / "+browserSummary)+

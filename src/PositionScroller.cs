@@ -13,13 +13,14 @@ namespace ScrollShot {
   ScrollPattern target; BrowserCaptureSession browser; Point point; int visible; int wheelRest;
   /// <summary>
   /// The first element from the point upward whose ScrollPattern scrolls vertically is the target, so
-  /// a horizontal carousel under the point is passed. UI Automation runs off the UI thread.
+  /// a horizontal carousel under the point is passed, as is one that denies access to its pattern.
+  /// UI Automation runs off the UI thread.
   /// </summary>
   public static Task<PositionScroller> Create(Point point,Rectangle area){
    return Task.Run(()=>{var scroller=new PositionScroller{point=point,visible=area.Height};
     try{var element=AutomationElement.FromPoint(new System.Windows.Point(point.X,point.Y));
      for(int depth=0;element!=null&&depth<64;depth++){object pattern;
-      if(element.TryGetCurrentPattern(ScrollPattern.Pattern,out pattern)&&((ScrollPattern)pattern).Current.VerticallyScrollable){scroller.target=(ScrollPattern)pattern;break;}
+      try{if(element.TryGetCurrentPattern(ScrollPattern.Pattern,out pattern)&&((ScrollPattern)pattern).Current.VerticallyScrollable){scroller.target=(ScrollPattern)pattern;break;}}catch{}
       element=TreeWalker.RawViewWalker.GetParent(element);}}
     catch{scroller.target=null;}
     return scroller;});
