@@ -32,7 +32,7 @@ namespace ScrollShot
         {
             // If the port is already bound, closed is set, and TryPrepare reports that another
             // instance is running.
-            try { listener = new TcpListener(IPAddress.Loopback, Port); listener.Start(); Task.Run((Func<Task>)Accept); }
+            try { listener = new TcpListener(IPAddress.Loopback, Port); listener.Start(); Task.Run(Accept); }
             catch (SocketException) { closed = true; }
         }
         private async Task Accept()

@@ -73,7 +73,7 @@ namespace ScrollShot {
               startInfo.UseShellExecute = false;
               startInfo.CreateNoWindow = true;
               startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-              using (System.Diagnostics.Process probe = System.Diagnostics.Process.Start(startInfo))
+              using (Process probe = Process.Start(startInfo))
                 try {
                   // Up to 160 × 50 ms = 8 s for the marker, stopping early if the probe exits on
                   // its own.

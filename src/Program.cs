@@ -113,7 +113,7 @@ namespace ScrollShot {
   /// The last shift rows of the frame go under the image, with the same size limits.
   /// </summary>
   public static Bitmap Append(Bitmap image,Bitmap frame,int shift){ long tall=(long)image.Height+shift; if(tall>30000 || tall*image.Width*4>256L*1024*1024) throw new InvalidOperationException("画像サイズの上限に達しました。ここまでを保存し、続きは別の撮影にしてください。"); Bitmap b=new Bitmap(image.Width,(int)tall,PixelFormat.Format32bppArgb); using(var g=Graphics.FromImage(b)){g.DrawImageUnscaled(image,0,0);g.DrawImage(frame,new Rectangle(0,image.Height,frame.Width,shift),new Rectangle(0,frame.Height-shift,frame.Width,shift),GraphicsUnit.Pixel);} return b; }
-  static Bitmap Frame(Bitmap source,int y,int h){ return source.Clone(new Rectangle(0,y,source.Width,h),System.Drawing.Imaging.PixelFormat.Format32bppArgb); }
+  static Bitmap Frame(Bitmap source,int y,int h){ return source.Clone(new Rectangle(0,y,source.Width,h),PixelFormat.Format32bppArgb); }
   public static int SelfTest(){ try {
    using(var b=new Bitmap(320,2200,PixelFormat.Format32bppArgb)){ var r=new Random(193); using(var g=Graphics.FromImage(b)){ g.Clear(Color.White); for(int i=0;i<650;i++) using(var brush=new SolidBrush(Color.FromArgb(r.Next(256),r.Next(256),r.Next(256)))) g.FillRectangle(brush,r.Next(310),r.Next(2190),r.Next(10,80),r.Next(3,30)); }
     // Frames start at rows 0, 173 and 374, so the shifts are 173 and 201. The joined image must
@@ -178,8 +178,8 @@ namespace ScrollShot {
      for(int y=0;y<content.Height;y++) for(int x=0;x<content.Width;x++) if(result.GetPixel(x+moving.X,y+moving.Y)!=content.GetPixel(x,y)) throw new Exception("scroll column mismatch");
      if(result.GetPixel(60,1000)!=Color.FromArgb(Color.Green.ToArgb()) || result.GetPixel(200,900)!=Color.FromArgb(238,238,238)) throw new Exception("footer or background duplication");
      // 単一PNGから読み戻した画素を直接検証する。
-     using(var memory=new System.IO.MemoryStream()) {
-      result.Save(memory,System.Drawing.Imaging.ImageFormat.Png);
+     using(var memory=new MemoryStream()) {
+      result.Save(memory,ImageFormat.Png);
       memory.Position=0;
       using(var png=new Bitmap(memory)){ if(png.Size!=result.Size || png.GetPixel(60,800)!=result.GetPixel(60,800) || png.GetPixel(200,100)!=document.GetPixel(200,100)) throw new Exception("single PNG save changed composition"); }
      }
