@@ -51,7 +51,7 @@ namespace ScrollShot {
   /// </summary>
   protected override void OnMouseUp(MouseEventArgs e){ if(!dragging||e.Button!=MouseButtons.Left)return; end=e.Location; dragging=false; Capture=false; var r=GetRect(); if(clicked!=null && Math.Abs(end.X-start.X)<8 && Math.Abs(end.Y-start.Y)<8) r=new Rectangle(clicked.Bounds.X-Left,clicked.Bounds.Y-Top,clicked.Bounds.Width,clicked.Bounds.Height); if(r.Width<80||r.Height<160){ MessageBox.Show("幅80・高さ160ピクセル以上になるように選んでください。"); Invalidate(); return; } RegionResult=new Rectangle(r.X+Left,r.Y+Top,r.Width,r.Height);DialogResult=DialogResult.OK;Close(); }
   Rectangle GetRect(){ return Rectangle.FromLTRB(Math.Min(start.X,end.X),Math.Min(start.Y,end.Y),Math.Max(start.X,end.X),Math.Max(start.Y,end.Y)); }
-  protected override void OnPaint(PaintEventArgs e){ base.OnPaint(e); var r=dragging?GetRect():(hovered==null?Rectangle.Empty:new Rectangle(hovered.Bounds.X-Left,hovered.Bounds.Y-Top,hovered.Bounds.Width,hovered.Bounds.Height)); if(!r.IsEmpty) using(var selectPen=new Pen(Color.Lime,4)) e.Graphics.DrawRectangle(selectPen,r); using(var Guide=new Font("Yu Gothic UI",14)) e.Graphics.DrawString(prompt+"\n検出枠をクリック / ドラッグで自由選択 / Shiftで検出を無効 / Escで戻る" + (hovered==null?"":"\n検出："+hovered.Name),Guide,Brushes.White,30,30); }
+  protected override void OnPaint(PaintEventArgs e){ base.OnPaint(e); var r=dragging?GetRect():(hovered==null?Rectangle.Empty:new Rectangle(hovered.Bounds.X-Left,hovered.Bounds.Y-Top,hovered.Bounds.Width,hovered.Bounds.Height)); if(!r.IsEmpty) using(var selectPen=new Pen(Color.Lime,4)) e.Graphics.DrawRectangle(selectPen,r); using(var guide=new Font("Yu Gothic UI",14)) e.Graphics.DrawString(prompt+"\n検出枠をクリック / ドラッグで自由選択 / Shiftで検出を無効 / Escで戻る" + (hovered==null?"":"\n検出："+hovered.Name),guide,Brushes.White,30,30); }
  }
  sealed class Match { public int Shift; public double Error; public bool Valid, Ambiguous; }
  static class Matcher {
@@ -60,7 +60,7 @@ namespace ScrollShot {
    // Row y+shift of the earlier frame is compared with row y of the later one, so Shift is how far
    // the content moved up. The margin skips edge rows. With h=600 the margin is 15, and shift 173
    // samples rows 15 to 411.
-   int margin=Math.Max(2,h/40), low=margin, high=h-Math.Max(2,h/40)-shift;
+   int margin=Math.Max(2,h/40), low=margin, high=h-margin-shift;
    // Too little overlap gives the worst score. With h=600 the limit is 50 rows, so any shift above
    // 520 scores 255.
    if(high-low<h/12) return 255;
@@ -120,7 +120,7 @@ namespace ScrollShot {
     // equal the first 974 rows byte for byte.
     using(var p=Frame(b,0,600))using(var q=Frame(b,173,600))using(var s2=Frame(b,374,600)){ var m=Find(p,q); var m2=Find(q,s2); var same=Find(p,p); if(!m.Valid||m.Shift!=173||!m2.Valid||m2.Shift!=201||!same.Valid||same.Shift!=0) throw new Exception("alignment failed"); using(var a=Append(p,q,m.Shift))using(var c=Append(a,s2,m2.Shift))using(var expected=Frame(b,0,974)){ var pa=Pixels(c); var pb=Pixels(expected); if(pa.Length!=pb.Length) throw new Exception("height failed"); for(int i=0;i<pb.Length;i++) if(pa[i]!=pb[i]) throw new Exception("pixel mismatch"); } using(var unrelated=new Bitmap(320,600,PixelFormat.Format32bppArgb)){ using(var ug=Graphics.FromImage(unrelated))ug.Clear(Color.Magenta); if(Find(p,unrelated).Valid) throw new Exception("unrelated accepted"); } }
     // A red square drawn on only one frame must not change the shift.
-    using(var p=Frame(b,0,600))using(var same=Frame(b,173,600)){ using(var marker=Graphics.FromImage(same)) marker.FillRectangle(Brushes.Red,150,200,25,25); var patched=Find(p,same); if(!patched.Valid||patched.Shift!=173)throw new Exception("dynamic patch failed"); }
+    using(var p=Frame(b,0,600))using(var next=Frame(b,173,600)){ using(var marker=Graphics.FromImage(next)) marker.FillRectangle(Brushes.Red,150,200,25,25); var patched=Find(p,next); if(!patched.Valid||patched.Shift!=173)throw new Exception("dynamic patch failed"); }
     // The pattern repeats every 40 rows, so several shifts match equally well and none may be
     // accepted.
     using(var ambiguous=new Bitmap(320,600,PixelFormat.Format32bppArgb))using(var second=new Bitmap(320,600,PixelFormat.Format32bppArgb)){ for(int y=0;y<600;y++)for(int x=0;x<320;x++){ ambiguous.SetPixel(x,y,Color.FromArgb((y%40)*6,(x%30)*8,80)); second.SetPixel(x,y,Color.FromArgb(((y+13)%40)*6,(x%30)*8,80)); } if(Find(ambiguous,second).Valid) throw new Exception("ambiguous accepted"); } }
@@ -128,7 +128,7 @@ namespace ScrollShot {
     using(var a=PanelFrame(doc,0,moving))using(var mid=PanelFrame(doc,117,moving))using(var b2=PanelFrame(doc,124,moving)){ var m1=Find(a,mid,moving); var m2=Find(mid,b2,moving); if(!m1.Valid||m1.Shift!=117||!m2.Valid||m2.Shift!=7) throw new Exception("sidebar / small final shift failed"); if(!Find(b2,b2,moving).Valid || Find(b2,b2,moving).Shift!=0) throw new Exception("bottom detection failed");
      // The 524 rows are the 400-row region plus both shifts. At x=200 the gap band must be white
      // and the footer green.
-     using(var x=AppendRegion(a,mid,moving,117,0))using(var y=AppendRegion(x,b2,moving,7,117)){ for(int y0=0;y0<524;y0++)for(int x0=0;x0<140;x0++)if(y.GetPixel(x0,80+y0)!=doc.GetPixel(x0,y0)) throw new Exception("sidebar stitch mismatch"); if(y.GetPixel(200,100)!=Color.FromArgb(Color.Navy.ToArgb())||y.GetPixel(200,500)!=Color.FromArgb(Color.White.ToArgb())||y.GetPixel(200,640)!=Color.FromArgb(Color.Green.ToArgb())) throw new Exception("fixed surroundings repeated"); } } }
+     using(var partial=AppendRegion(a,mid,moving,117,0))using(var joined=AppendRegion(partial,b2,moving,7,117)){ for(int y0=0;y0<524;y0++)for(int x0=0;x0<140;x0++)if(joined.GetPixel(x0,80+y0)!=doc.GetPixel(x0,y0)) throw new Exception("sidebar stitch mismatch"); if(joined.GetPixel(200,100)!=Color.FromArgb(Color.Navy.ToArgb())||joined.GetPixel(200,500)!=Color.FromArgb(Color.White.ToArgb())||joined.GetPixel(200,640)!=Color.FromArgb(Color.Green.ToArgb())) throw new Exception("fixed surroundings repeated"); } } }
   AutoScroller.SelfTest();
   FullScreenComposer.SelfTest();
   Settings.SelfTest();
