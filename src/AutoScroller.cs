@@ -193,7 +193,7 @@ namespace ScrollShot
                 Bitmap frame = null;
                 try
                 {
-                    bool stable0 = false;
+                    bool settled = false;
                     for (int check = 0; check < 8; check++)
                     {
                         if (cancelled()) { result.Cancelled = true; return result; }
@@ -202,7 +202,7 @@ namespace ScrollShot
                         // A frame counts only when the position read after capturing it equals
                         // `after`, which ties the frame to that position. Otherwise the frame is
                         // discarded and the position re-read, up to 8 times.
-                        if (confirmed != null && confirmed.Value == after.Value) { stable0 = true; break; }
+                        if (confirmed != null && confirmed.Value == after.Value) { settled = true; break; }
                         frame.Dispose();
                         frame = null;
                         await wait(75);
@@ -210,7 +210,7 @@ namespace ScrollShot
                         if (confirmed == null) break;
                         after = confirmed;
                     }
-                    if (!stable0) throw new InvalidOperationException("縦スクロール位置が安定しませんでした。ここまでの画像を保存できます。");
+                    if (!settled) throw new InvalidOperationException("縦スクロール位置が安定しませんでした。ここまでの画像を保存できます。");
                     if (cancelled()) { result.Cancelled = true; return result; }
                     movement = after.Value - position;
                     // Rechecked because `after` may have been updated during the stabilizing loop.
@@ -285,9 +285,9 @@ namespace ScrollShot
                 // The reader returns 0, so the positioned path runs. The first wait sets the
                 // cancelled flag, so the run must stop after exactly one scroll and before any
                 // capture.
-                Task<ScrollResult> changedTask = new AutoScroller().Run(doc, new Rectangle(Point.Empty, doc.Size), delta => { sends++; position -= delta; return Task.FromResult(0); }, () => { captures++; return (Bitmap)doc.Clone(); }, (frame, shift, split) => { commits++; }, () => cancelled, ms => { cancelled = true; return Task.FromResult(0); }, () => Task.FromResult<int?>(position));
-                ScrollResult changed = changedTask.GetAwaiter().GetResult();
-                if (!changed.Cancelled || sends != 1 || captures != 0 || commits != 0)
+                Task<ScrollResult> stoppedTask = new AutoScroller().Run(doc, new Rectangle(Point.Empty, doc.Size), delta => { sends++; position -= delta; return Task.FromResult(0); }, () => { captures++; return (Bitmap)doc.Clone(); }, (frame, shift, split) => { commits++; }, () => cancelled, ms => { cancelled = true; return Task.FromResult(0); }, () => Task.FromResult<int?>(position));
+                ScrollResult stopped = stoppedTask.GetAwaiter().GetResult();
+                if (!stopped.Cancelled || sends != 1 || captures != 0 || commits != 0)
                     throw new Exception("position-based capture continued after cancellation");
             }
 
@@ -386,7 +386,7 @@ namespace ScrollShot
                         if (mode == 1 && scrollInputs > 20)
                             throw new Exception("bottom detection kept issuing tiny inputs");
                         Console.WriteLine("PROFILE mode=" + mode + ": stitchedFrames=" + commits + ", largestSample=" + largestShift + ", largestAdvance=" + stats.LargestAdvance + ", inputs=" + scrollInputs);
-                        byte[] expected = PixelBytes(stitched), actual = PixelBytes(doc);
+                        byte[] actual = PixelBytes(stitched), expected = PixelBytes(doc);
                         for (int i = 0; i < expected.Length; i++)
                             if (expected[i] != actual[i]) throw new Exception("adaptive scroll lost pixels");
                     }
@@ -408,7 +408,7 @@ namespace ScrollShot
                 Action<int> scrollAmbiguous = d => { if (d >= 0) throw new Exception("upward wheel on ambiguous surface"); pos = Math.Max(0, Math.Min(800, pos - d)); };
                 using (Bitmap frame = captureAmbiguous())
                 {
-                    ScrollResult ambiguous = new AutoScroller().Run(frame, new Rectangle(0, 0, 180, 300), scrollAmbiguous, captureAmbiguous, (f, n, split) => { if (split) splits++; }, () => false, ms => Task.FromResult(0)).GetAwaiter().GetResult();
+                    ScrollResult ambiguous = new AutoScroller().Run(frame, new Rectangle(0, 0, 180, 300), scrollAmbiguous, captureAmbiguous, (f, shift, split) => { if (split) splits++; }, () => false, ms => Task.FromResult(0)).GetAwaiter().GetResult();
                     if (ambiguous.Limit || pos != 800 || splits == 0) throw new Exception("ambiguous surface stopped early");
                 }
             }
