@@ -81,13 +81,13 @@ async void StartCapture(object sender,EventArgs e){if(running||selecting||dialog
       // The form is hidden first so it does not appear in the grabs.
       Hide();await Task.Delay(150);
       if(stopRequested){busy=false;EndCapture("開始前に中断しました。新しい画像は撮影していません。");return;}
-      using(var ready=new CountdownForm(region)){ready.Show();
+      using(var countdown=new CountdownForm(region)){countdown.Show();
             // The countdown sleeps in 50 ms steps, so F9/Esc takes effect within 50 ms.
             for(int remaining=3;remaining>0&&!stopRequested;remaining--){
-                ready.Number=remaining;ready.Invalidate();
+                countdown.Number=remaining;countdown.Invalidate();
                 for(int elapsed=0;elapsed<1000&&!stopRequested;elapsed+=50)await Task.Delay(50);
             }
-            ready.Hide();}
+            countdown.Hide();}
       if(stopRequested){busy=false;EndCapture("開始前に中断しました。画像は撮影していません。");return;}
       await Task.Delay(250);
       if(stopRequested){busy=false;EndCapture("開始前に中断しました。新しい画像は撮影していません。");return;}
@@ -257,19 +257,17 @@ void BuildInterface(bool enableIntegration){
     movingOnly.Text="スクロール部分だけ保存する";movingOnly.Checked=false;movingOnly.Bounds=new Rectangle(18,122,292,27);
     movingOnly.Font=new Font("Yu Gothic UI",9F);movingOnly.BackColor=Color.White;startCard.Controls.Add(movingOnly);
 
-    // This local shadows the preview field; this.preview is the picture box inside the card. The
-    // same applies to status below.
-    var preview=new Card{Bounds=new Rectangle(376,113,496,577),Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right};Controls.Add(preview);
-    Theme.Text(preview,"プレビュー",18,17,200,26,12F,true);badge=Theme.Text(preview,"準備中",346,18,125,24,9F,true);badge.TextAlign=ContentAlignment.MiddleRight;badge.ForeColor=Theme.Blue;
-    this.preview.Bounds=new Rectangle(18,61,460,430);this.preview.Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right;this.preview.SizeMode=PictureBoxSizeMode.Zoom;
-    this.preview.BackColor=Color.FromArgb(247,249,253);this.preview.Paint+=DrawEmptyPreview;preview.Controls.Add(this.preview);
+    var previewCard=new Card{Bounds=new Rectangle(376,113,496,577),Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right};Controls.Add(previewCard);
+    Theme.Text(previewCard,"プレビュー",18,17,200,26,12F,true);badge=Theme.Text(previewCard,"準備中",346,18,125,24,9F,true);badge.TextAlign=ContentAlignment.MiddleRight;badge.ForeColor=Theme.Blue;
+    preview.Bounds=new Rectangle(18,61,460,430);preview.Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right;preview.SizeMode=PictureBoxSizeMode.Zoom;
+    preview.BackColor=Color.FromArgb(247,249,253);preview.Paint+=DrawEmptyPreview;previewCard.Controls.Add(preview);
     save=new ModernButton{Text="PNGを保存",Primary=true,Bounds=new Rectangle(18,511,460,44),Anchor=AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right,Enabled=false};
-    preview.Controls.Add(save);
-    var status=new Card{Bounds=new Rectangle(28,714,844,72),Anchor=AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right};Controls.Add(status);
-    this.status.Bounds=new Rectangle(16,11,812,51);this.status.Font=new Font("Yu Gothic UI",9F);this.status.ForeColor=Theme.Muted;
-    this.status.BackColor=Color.White;this.status.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
-    this.status.Text="スクロール部分を選んで開始。画面全体に 3 → 2 → 1 が表示されます。\n途中で止めるときは F9 / Esc。撮影した画像はそのまま保存できます。";
-    status.Controls.Add(this.status);
+    previewCard.Controls.Add(save);
+    var statusCard=new Card{Bounds=new Rectangle(28,714,844,72),Anchor=AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right};Controls.Add(statusCard);
+    status.Bounds=new Rectangle(16,11,812,51);status.Font=new Font("Yu Gothic UI",9F);status.ForeColor=Theme.Muted;
+    status.BackColor=Color.White;status.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right;
+    status.Text="スクロール部分を選んで開始。画面全体に 3 → 2 → 1 が表示されます。\n途中で止めるときは F9 / Esc。撮影した画像はそのまま保存できます。";
+    statusCard.Controls.Add(status);
 }
 public static void LayoutSelfTest(){
     // Each scale builds a form without integration and fails on the first pair of overlapping
@@ -305,8 +303,8 @@ void ApplyStartShortcut(){
 async void StartFromShortcut(){if(!running&&!selecting&&!dialogOpen){if(region.Width==0&&!await ChooseRegion())return;StartCapture(this,EventArgs.Empty);}}
 void CreateDesktopShortcut(object sender,EventArgs e){
     dialogOpen=true;
-    try{using(var save=new SaveFileDialog{Filter="Windowsショートカット|*.lnk",InitialDirectory=Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),FileName="ScrollShot.lnk",DefaultExt="lnk",AddExtension=true})
-     if(save.ShowDialog()==DialogResult.OK){ShortcutManager.Create(save.FileName,Application.ExecutablePath);
+    try{using(var dialog=new SaveFileDialog{Filter="Windowsショートカット|*.lnk",InitialDirectory=Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),FileName="ScrollShot.lnk",DefaultExt="lnk",AddExtension=true})
+     if(dialog.ShowDialog()==DialogResult.OK){ShortcutManager.Create(dialog.FileName,Application.ExecutablePath);
      status.Text="起動アイコンを作成しました。ダブルクリック、または Ctrl + Alt + Shift + S で起動。\n起動した後の撮影開始キーは、上のショートカット欄で選べます。";}
     }catch(Exception ex){MessageBox.Show("起動アイコンを作成できませんでした："+ex.Message);}
     finally{dialogOpen=false;}
@@ -347,7 +345,7 @@ void ShowUpdateSettings(){
 async void RefreshLicense(){LicenseState.Load();await LicenseState.Refresh();while(!IsDisposed&&running)await Task.Delay(250);if(!IsDisposed)ApplyLicenseInterface();}
 bool ProEnabled{get{return !integrate||LicenseState.ProAccess;}}
 void ApplyLicenseInterface(){licenseButton.Text=LicenseState.ProAccess?"Pro · ライセンス":FreeUsage.Remaining.HasValue?"Free · 残り"+FreeUsage.Remaining+"回":"Free · ライセンス";start.Text="自動撮影を開始";normalizeBrowser.Enabled=!running;}
-async void ShowLicenseDialog(){
+void ShowLicenseDialog(){
     if(running||selecting||dialogOpen)return;dialogOpen=true;
     try{
         using(var form=new Form{Text="ScrollShot ライセンス",ClientSize=new Size(580,260),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,Font=Font}){
@@ -368,7 +366,6 @@ async void ShowLicenseDialog(){
             form.ShowDialog(this);
         }
     }finally{dialogOpen=false;ApplyLicenseInterface();}
-    await Task.FromResult(0);
 }
 /// <summary>
 /// dialogOpen blocks hotkey starts and other dialogs while the quota claim is in flight.
