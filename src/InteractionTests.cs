@@ -58,16 +58,16 @@ namespace ScrollShot {
             // Two notches of -120 are expected to move the panel by exactly 240.
             if (panel.VerticalScroll.Value != 240 || carousel.HorizontalScroll.Value != 0 || wheelEvents != 0) throw new Exception("direct position scrolling failed / wheel event emitted");
             if (Cursor.Position != before || hoverChanges != 0) throw new Exception("position scroll moved pointer or triggered hover: before=" + before + " after=" + Cursor.Position + " hover=" + hoverChanges);
-            Bitmap ownNormal = Arrow();
+            Bitmap normal = Arrow();
             try {
-              using (CapturePointer overlay = new CapturePointer()) {
-                Bitmap emulated = Arrow();
+              using (CapturePointer hidden = new CapturePointer()) {
+                Bitmap replaced = Arrow();
                 try {
-                  for (int y = 0; y < 32; y++) for (int x = 0; x < 32; x++) if (emulated.GetPixel(x, y).ToArgb() != Color.Magenta.ToArgb()) throw new Exception("system pointer is not transparent");
-                } finally { emulated.Dispose(); }
+                  for (int y = 0; y < 32; y++) for (int x = 0; x < 32; x++) if (replaced.GetPixel(x, y).ToArgb() != Color.Magenta.ToArgb()) throw new Exception("system pointer is not transparent");
+                } finally { replaced.Dispose(); }
               }
               Bitmap restored = Arrow();
-              try { if (!Equal(ownNormal, restored)) throw new Exception("pointer restoration failed"); } finally { restored.Dispose(); }
+              try { if (!Equal(normal, restored)) throw new Exception("pointer restoration failed"); } finally { restored.Dispose(); }
               // Simulate a crash after replacement and verify the durable marker protocol.
               ProcessStartInfo startInfo = new ProcessStartInfo(Application.ExecutablePath, "--cursor-probe \"" + marker + "\"");
               startInfo.UseShellExecute = false;
@@ -88,13 +88,13 @@ namespace ScrollShot {
                   for (int attempt = 0; attempt < 60 && !restoredByWatchdog; attempt++) {
                     await Task.Delay(50);
                     Bitmap watchdog = Arrow();
-                    try { restoredByWatchdog = Equal(ownNormal, watchdog); } finally { watchdog.Dispose(); }
+                    try { restoredByWatchdog = Equal(normal, watchdog); } finally { watchdog.Dispose(); }
                   }
                   if (!restoredByWatchdog) throw new Exception("crash watchdog did not restore cursor");
                 } finally {
                   if (!probe.HasExited) probe.Kill();
                 }
-            } finally { ownNormal.Dispose(); }
+            } finally { normal.Dispose(); }
             Console.WriteLine("PASS: native block detection, position scrolling past a nested horizontal carousel without wheel events, cursor movement or hover, transparent cursor, normal restoration, crash watchdog restoration.");
             exit = 0;
           } catch (Exception exception) {
@@ -115,7 +115,7 @@ namespace ScrollShot {
         // Written only after the pointer has been replaced, so the parent never kills the probe
         // before the replacement exists.
         File.WriteAllText(marker, "ready");
-        // Simulate a force-terminated grabbing process while its normal has been emulated.
+        // Simulate a force-terminated capturing process while its pointers are replaced.
         System.Threading.Thread.Sleep(15000);
       }
     }
@@ -127,10 +127,10 @@ namespace ScrollShot {
     public string Summary;
     public bool Restored=true;
 
-    public BrowserCaptureSession(BrowserBridge owner, string id, string capture, double pixelScale, string summary) {
+    public BrowserCaptureSession(BrowserBridge owner, string clientId, string sessionId, double pixelScale, string summary) {
       bridge=owner;
-      client=id;
-      session=capture;
+      client=clientId;
+      session=sessionId;
       scale=pixelScale;
       Summary=summary;
     }
