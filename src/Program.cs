@@ -87,7 +87,7 @@ namespace ScrollShot {
   /// Frames of different sizes give an invalid match with shift 0. One step can scroll at most five
   /// sixths of the height, which is 500 rows for 600.
   /// </summary>
-  public static Match Find(Bitmap prev,Bitmap next){ if(prev.Size!=next.Size) return new Match(); int w=prev.Width,h=prev.Height,max=h*5/6; var pa=Pixels(prev); var pb=Pixels(next); double no=Score(pa,pb,w,h,0); if(Same(prev,next,new Rectangle(Point.Empty,prev.Size))) return new Match{Valid=true,Shift=0,Error=0}; double best=255; int shift=0; double[] all=new double[max+1]; for(int i=1;i<=max;i++){ double m=Score(pa,pb,w,h,i); all[i]=m; if(m<best){best=m;shift=i;} }
+  public static Match Find(Bitmap prev,Bitmap next){ if(prev.Size!=next.Size) return new Match(); int w=prev.Width,h=prev.Height,max=h*5/6; var pa=Pixels(prev); var pb=Pixels(next); double unmoved=Score(pa,pb,w,h,0); if(Same(prev,next,new Rectangle(Point.Empty,prev.Size))) return new Match{Valid=true,Shift=0,Error=0}; double best=255; int shift=0; double[] all=new double[max+1]; for(int i=1;i<=max;i++){ double m=Score(pa,pb,w,h,i); all[i]=m; if(m<best){best=m;shift=i;} }
   // 粗探索の最良位置の前後±4pxを密に走査する。
   int coarse=shift;
   // Dense scores use every row and cannot be compared with the coarse best, so the search
@@ -100,7 +100,7 @@ namespace ScrollShot {
   // A shift is accepted only when its error is under 12, it beats not moving by more than 1, and
   // it beats every distant shift by at least max(1.2, 25% of the error). A near-perfect score with
   // an equally good distant rival means repeating content and is flagged as ambiguous.
-  bool ok=best<12 && no>best+1 && second>best+Math.Max(1.2,best*0.25); return new Match{Valid=ok,Shift=shift,Error=best,Ambiguous=!ok && best<3 && second<=best+1.2}; }
+  bool ok=best<12 && unmoved>best+1 && second>best+Math.Max(1.2,best*0.25); return new Match{Valid=ok,Shift=shift,Error=best,Ambiguous=!ok && best<3 && second<=best+1.2}; }
   public static Match Find(Bitmap prev,Bitmap next,Rectangle moving){ using(var a=prev.Clone(moving,PixelFormat.Format32bppArgb))using(var b=next.Clone(moving,PixelFormat.Format32bppArgb)) return Find(a,b); }
   /// <summary>
   /// totalShift is the sum of earlier shifts, so oldBottom is the region's lower edge in the
