@@ -67,6 +67,6 @@ namespace ScrollShot {
    if(answer.TryGetValue("remaining",out left))Remaining=Convert.ToInt32(left);
    if(answer.ContainsKey("error"))throw new FreeLimitException(Convert.ToString(answer["error"]));
    if(left==null)throw new InvalidDataException("残回数を取得できませんでした。");
-   return Convert.ToInt32(left);}
+   return Remaining.Value;}
  }
 }
